@@ -688,7 +688,7 @@ internal class SetupForm : Form
             bool active = i == current && !finished;
             // A failure before any step started (current = -1) is marked on the first row.
             bool broke = failed && i == Math.Max(0, current);
-            s.Row.State = done ? StepRow.Mark.Done : broke ? StepRow.Mark.Failed : active ? StepRow.Mark.Active : StepRow.Mark.Pending;
+            s.Row.State = done ? StepRow.Mark.Done : broke ? StepRow.Mark.Failed : active ? StepRow.Mark.Now : StepRow.Mark.Wait;
         }
     }
 
