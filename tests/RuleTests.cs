@@ -72,6 +72,20 @@ public class RuleTests
     }
 
     [Fact]
+    public void ScanThatEndsWithoutAPlanShowsItsFailText()
+    {
+        var form = new SetupForm();
+        Process exited = Process.Start(new ProcessStartInfo("sh", "-c \"exit 1\"") { UseShellExecute = false });
+        exited.WaitForExit();
+        SetField(form, "scanner", exited);
+        Call(form, "OnLine", "@@FAIL|nvidia-smi crashed");
+        Call(form, "OnExited", exited);
+        Label lead = Field<Label>(form, "lead");
+        Assert.Equal("Could not scan this computer: nvidia-smi crashed", lead.Text);
+        Assert.Equal(Theme.Red, lead.ForeColor);
+    }
+
+    [Fact]
     public void StepLinesMoveTheCurrentRowAndBytesLinesSetTheSize()
     {
         var form = Installing();
@@ -117,10 +131,15 @@ public class RuleTests
     [Fact]
     public void DoneLineMarksEveryStepDoneAndNamesTheCard()
     {
-        var form = Installing();
+        var form = new SetupForm();
+        SetField(form, "demo", true);
+        // With the model box unticked the model step is left out.
+        Field<CheckBox>(form, "modelBox").Checked = false;
+        Call(form, "Start");
         Call(form, "OnLine", "@@STEP|ffmpeg|Downloading FFmpeg");
         Call(form, "OnLine", "@@DONE|{\"cuda\":true,\"device\":\"RTX 5070\"}");
-        Assert.Equal("Done Done Done Done Done Done", Marks(form));
+        Assert.Equal("ffmpeg python torch packages check", string.Join(" ", Field<List<StepInfo>>(form, "steps").Select(s => s.Id)));
+        Assert.Equal("Done Done Done Done Done", Marks(form));
         Assert.Equal("Setup complete. Graphics card ready: RTX 5070.", Field<Label>(form, "message").Text);
         Assert.Equal("Open Linesmith", Field<Button>(form, "primary").Text);
         Assert.Equal(0, form.ExitCode);
