@@ -30,8 +30,8 @@ public class JobTests
         for (int i = 0; i < env.Length; i += 2) psi.EnvironmentVariables[env[i]] = env[i + 1];
         using (Process process = Process.Start(psi))
         {
+            if (!process.WaitForExit(60000)) { process.Kill(); Assert.Fail("Linesmith.exe did not close"); }
             output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000), "Linesmith.exe did not close");
             return process.ExitCode;
         }
     }
