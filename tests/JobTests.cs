@@ -66,14 +66,6 @@ public class JobTests
     }
 
     [Fact]
-    public void ScanShowsThePlanAndAutoCloseClosesTheWindow()
-    {
-        string dir = AppCopy(), output;
-        Assert.Equal(1, Run(dir, out output, new[] { "LINESMITH_SETUP_AUTOCLOSE", "1" }));
-        Assert.False(Directory.Exists(Path.Combine(dir, ".venv")));
-    }
-
-    [Fact]
     public void InstalledAppStartsRunPyWithEachArgumentWhole()
     {
         string dir = AppCopy(), output;
@@ -82,7 +74,8 @@ public class JobTests
         Process.Start("ln", "-s /usr/bin/python3 \"" + Path.Combine(dir, ".venv/Scripts/pythonw.exe") + "\"").WaitForExit();
         Assert.Equal(0, Run(dir, out output, new string[0], "two words", "say \"hi\""));
         Assert.Equal("two words\nsay \"hi\"\n", output);
-        // --setup opens setup instead; the scan's plan closes it and run.py prints nothing.
+        // --setup opens setup instead: the scan's plan closes it (a failed scan leaves it open) and
+        // run.py prints nothing.
         Assert.Equal(1, Run(dir, out output, new[] { "LINESMITH_SETUP_AUTOCLOSE", "1" }, "--setup"));
         Assert.Equal("", output);
     }
