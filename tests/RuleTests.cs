@@ -30,10 +30,11 @@ public class RuleTests
     }
 
     // A window whose step list is built with no installer run, as the screenshot mode does it.
-    static SetupForm Installing()
+    static SetupForm Installing(bool model = true)
     {
         var form = new SetupForm();
         SetField(form, "demo", true);
+        Field<CheckBox>(form, "modelBox").Checked = model;
         Call(form, "Start");
         return form;
     }
@@ -131,11 +132,8 @@ public class RuleTests
     [Fact]
     public void DoneLineMarksEveryStepDoneAndNamesTheCard()
     {
-        var form = new SetupForm();
-        SetField(form, "demo", true);
         // With the model box unticked the model step is left out.
-        Field<CheckBox>(form, "modelBox").Checked = false;
-        Call(form, "Start");
+        var form = Installing(false);
         Call(form, "OnLine", "@@STEP|ffmpeg|Downloading FFmpeg");
         Call(form, "OnLine", "@@DONE|{\"cuda\":true,\"device\":\"RTX 5070\"}");
         Assert.Equal("ffmpeg python torch packages check", string.Join(" ", Field<List<StepInfo>>(form, "steps").Select(s => s.Id)));
