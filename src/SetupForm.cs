@@ -390,6 +390,8 @@ internal class SetupForm : Form
         };
         process.Exited += delegate(object s, EventArgs e)
         {
+            // Waits until both outputs are read to the end, so every line is posted before the exit.
+            process.WaitForExit();
             Post(delegate { OnExited(process); });
         };
         process.Start();

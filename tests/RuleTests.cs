@@ -143,13 +143,36 @@ public class RuleTests
         Assert.Equal(0, form.ExitCode);
     }
 
-    [Fact]
-    public void StopDuringAnInstallEndsTheInstaller()
+    // Points the program at a fresh app folder whose installer is the given script.
+    static string AppDirWith(string installer)
     {
         string dir = Path.Combine(Path.GetTempPath(), "linesmith-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dir, "windows"));
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "windows/install.ps1"), Path.Combine(dir, "windows/install.ps1"));
-        Program.AppDir = dir;
+        File.WriteAllText(Path.Combine(dir, "windows/install.ps1"), installer);
+        return Program.AppDir = dir;
+    }
+
+    [Fact]
+    public void PlanLineThatArrivesAfterTheScannerExitsStillMakesThePlan()
+    {
+        // The scanner exits at once; the PLAN line comes from a process it left writing to its output.
+        AppDirWith("Start-Process sh -NoNewWindow -ArgumentList \"-c `\"sleep 1; echo '@@PLAN|{}'`\"\"");
+        Environment.SetEnvironmentVariable("LINESMITH_SETUP_AUTOCLOSE", "1");
+        try
+        {
+            var form = new SetupForm();
+            Application.Run(form);
+            Assert.StartsWith("I scanned this computer", Field<Label>(form, "lead").Text);
+            Assert.NotEqual(Theme.Red, Field<Label>(form, "lead").ForeColor);
+        }
+        finally { Environment.SetEnvironmentVariable("LINESMITH_SETUP_AUTOCLOSE", null); }
+    }
+
+    [Fact]
+    public void StopDuringAnInstallEndsTheInstaller()
+    {
+        // An installer still busy in its python step when Stop comes.
+        string dir = AppDirWith("if ($args -contains '-DetectOnly') { '@@PLAN|{}'; exit }\n'@@STEP|python|Preparing Python'; Start-Sleep 30; '@@DONE|{}'");
         Environment.SetEnvironmentVariable("LINESMITH_SETUP_AUTOSTART", Path.Combine(dir, "result.json"));
         try
         {
