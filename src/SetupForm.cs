@@ -653,7 +653,7 @@ internal class SetupForm : Form
         if (id.Length > 0) // IDの無い合図で直前の工程を上書きしない
         {
             lastStep = id;
-            Signal("step-" + id);
+            if (!demo) Signal("step-" + id);
         }
 
         int index = steps.FindIndex(delegate(StepInfo s2) { return s2.Id == id; });
@@ -914,6 +914,7 @@ internal class SetupForm : Form
             cancelled = true;
             KillTree(child);
         }
+        if (scanner != null && !scanner.HasExited) KillTree(scanner);
     }
 
     private string CurrentStepId() { return lastStep; }
@@ -953,8 +954,8 @@ internal class SetupForm : Form
             "\",\"gpus\":\"NVIDIA GeForce RTX 5070 · 12 GB · " + T("sürücü", "driver") + " 610.88\",\"freeGB\":367.6,\"needGB\":14}"));
         shot("-1");
 
-        // Set after the first shot. From here Start, OnDone and Fail skip signals, and no script
-        // is run.
+        // Set after the first shot. From here Start, OnStep, OnDone and Fail skip signals, and no
+        // script is run.
         demo = true;
         Start();
         OnStep("ffmpeg", T("FFmpeg indiriliyor (video ve ses işlemleri için, ~90 MB)", "Downloading FFmpeg (video and audio processing, ~90 MB)"));
