@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -44,10 +45,11 @@ internal static class Program
 
     static bool Launch(string[] args)
     {
-        // Each argument is wrapped in quotes with inner quotes escaped as \", so an argument
-        // holding spaces reaches run.py as one value. "--setup" is dropped so the tool never sees
-        // it.
-        var extra = string.Concat(args.Where(a => a != "--setup").Select(a => " \"" + a.Replace("\"", "\\\"") + "\""));
+        // Each argument is wrapped in quotes with inner quotes escaped as \", and the backslashes
+        // before a quote or the end doubled, so an argument holding spaces or ending in a backslash
+        // reaches run.py as one value. "--setup" is dropped so the tool never sees it.
+        var extra = string.Concat(args.Where(a => a != "--setup").Select(a => " \"" +
+            Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"\\+$", "$0$0") + "\""));
         var psi = new ProcessStartInfo(Pythonw)
         {
             Arguments = "\"" + Path.Combine(AppDir, "run.py") + "\"" + extra,
@@ -196,12 +198,14 @@ internal class CardPanel : Panel
 internal class StepRow : Control
 {
     public enum Mark { Wait, Now, Done, Failed }
+    // Shared by every row, so a state change or a measure makes no new font.
+    static readonly Font Regular = Theme.Font(10.5f), Bold = Theme.Font(10.5f, FontStyle.Bold);
     Mark mark;
     public Mark State
     {
         get { return mark; }
         // Setting the font triggers OnFontChanged, which resizes the row.
-        set { mark = value; Font = Theme.Font(10.5f, value == Mark.Now ? FontStyle.Bold : FontStyle.Regular); Invalidate(); }
+        set { mark = value; Font = value == Mark.Now ? Bold : Regular; Invalidate(); }
     }
     public StepRow(string text)
     {
@@ -214,7 +218,7 @@ internal class StepRow : Control
     {
         // Measured in bold whatever the state, so a row keeps the same size when it becomes the
         // current step and the list does not shift.
-        Size text = TextRenderer.MeasureText(Text, Theme.Font(10.5f, FontStyle.Bold));
+        Size text = TextRenderer.MeasureText(Text, Bold);
         return new Size(text.Width + Gutter + 4, text.Height + 2);
     }
     int Gutter { get { return (int)(Font.Height * 1.25); } }
