@@ -23,8 +23,8 @@ internal static class Program
     static int Main(string[] args)
     {
         // Passing "--setup" forces the setup window even when the tool is already installed.
-        bool launchOnly = args.Any(a => a == "--setup");
-        if (!launchOnly && Ready())
+        bool forceSetup = args.Any(a => a == "--setup");
+        if (!forceSetup && Ready())
             return Launch(args) ? 0 : 1;
         try { SetProcessDPIAware(); } catch { }
         Application.EnableVisualStyles();
