@@ -445,8 +445,8 @@ internal class SetupForm : Form
 
         if (tag == "PLAN") { ShowPlan(Json.Flat(body)); return; }
         // A STEP body with no '|' is taken as text with an empty id.
-        if (tag == "STEP") { int s2 = body.IndexOf('|'); OnStep(s2 >= 0 ? body.Substring(0, s2) : "",
-                                 s2 >= 0 ? body.Substring(s2 + 1) : body); return; }
+        if (tag == "STEP") { int idEnd = body.IndexOf('|'); OnStep(idEnd >= 0 ? body.Substring(0, idEnd) : "",
+                                 idEnd >= 0 ? body.Substring(idEnd + 1) : body); return; }
         if (tag == "BYTES")
         {
             string[] parts = body.Split('|');
@@ -656,7 +656,7 @@ internal class SetupForm : Form
             if (!demo) Signal("step-" + id);
         }
 
-        int index = steps.FindIndex(delegate(StepInfo s2) { return s2.Id == id; });
+        int index = steps.FindIndex(delegate(StepInfo s) { return s.Id == id; });
         // Entering a new step first records the timing of the previous step. It then resets the
         // per-step baselines and byte counts, so the old step's bytes don't leak into the new one.
         if (index >= 0 && index != current)
@@ -771,8 +771,8 @@ internal class SetupForm : Form
 
         // The extra 30 MB pads the total so finishing the sized steps alone never reaches the end
         // of the bar.
-        double totalSize = steps.Sum(delegate(StepInfo s2) { return s2.SizeMB; }) + 30;
-        double doneBefore = steps.Take(current).Sum(delegate(StepInfo s2) { return s2.SizeMB; }) + step.SizeMB * ratio;
+        double totalSize = steps.Sum(delegate(StepInfo s) { return s.SizeMB; }) + 30;
+        double doneBefore = steps.Take(current).Sum(delegate(StepInfo s) { return s.SizeMB; }) + step.SizeMB * ratio;
         // Each step also adds a fixed 3 units, so the zero-size "check" step still moves the bar.
         // The cap of 0.99 keeps it short of full until OnDone sets 1. For example, with six cpu
         // steps the total is 4578 + 30 = 4608 and the denominator is 4608 + 18 = 4626. Halfway
