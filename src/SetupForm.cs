@@ -603,14 +603,14 @@ internal class SetupForm : Form
             stepsBox.Controls.Add(row);
             steps.Add(new StepInfo { Id = id, Text = text, SizeMB = size, Row = row });
         };
-        add.Invoke("ffmpeg", T("FFmpeg indiriliyor (~90 MB)", "Downloading FFmpeg (~90 MB)"), FfmpegMB);
-        add.Invoke("python", T("Python 3.12 hazırlanıyor (yalnız bu program için)", "Preparing Python 3.12 (private to this app)"), PythonMB);
-        add.Invoke("torch", T("PyTorch (" + variant + ") kuruluyor, " + TorchText(variant) + " indirilecek",
-                              "Installing PyTorch (" + variant + "), downloading " + TorchText(variant)), TorchMB(variant));
-        add.Invoke("packages", T("Konuşma tanıma ve arayüz paketleri kuruluyor", "Installing speech recognition and interface packages"), PackagesMB);
+        add("ffmpeg", T("FFmpeg indiriliyor (~90 MB)", "Downloading FFmpeg (~90 MB)"), FfmpegMB);
+        add("python", T("Python 3.12 hazırlanıyor (yalnız bu program için)", "Preparing Python 3.12 (private to this app)"), PythonMB);
+        add("torch", T("PyTorch (" + variant + ") kuruluyor, " + TorchText(variant) + " indirilecek",
+                       "Installing PyTorch (" + variant + "), downloading " + TorchText(variant)), TorchMB(variant));
+        add("packages", T("Konuşma tanıma ve arayüz paketleri kuruluyor", "Installing speech recognition and interface packages"), PackagesMB);
         if (modelBox.Checked)
-            add.Invoke("model", T("Konuşma modeli indiriliyor (~3 GB)", "Downloading the speech model (~3 GB)"), ModelMB);
-        add.Invoke("check", T("Kurulum denetleniyor", "Checking the installation"), 0);
+            add("model", T("Konuşma modeli indiriliyor (~3 GB)", "Downloading the speech model (~3 GB)"), ModelMB);
+        add("check", T("Kurulum denetleniyor", "Checking the installation"), 0);
 
         // This must run before the flags are reset below, because it reads failed.
         if (failed && !demo) Signal("retry");
