@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 internal class StepInfo
 {
     /// <summary>
